@@ -46,7 +46,7 @@ class Program
     
     private static void OnFileCreated(object sender, FileSystemEventArgs e)
     { 
-        var folderDestFiles = folderToWatch + @"\Processing\";
+        var folderDestFiles = Path.Combine(folderToWatch, "Processing");
 
         // sleep for 15 seconds for file to be closed
         System.Threading.Thread.Sleep(15000);
@@ -54,9 +54,9 @@ class Program
         try{
             string fileName = Path.GetFileName(e.FullPath);
             // For example, "flight1.txt" gives "flight1", so the output is
-            // Processing\flight1.json.
+            // Processing/flight1.json.
             string fileNameWithoutText = fileName.Replace(".txt", "");
-            string outputFile = folderDestFiles + fileNameWithoutText + ".json";
+            string outputFile = Path.Combine(folderDestFiles, fileNameWithoutText + ".json");
             
             // Prepare the parser container to be run on the host machine
             ProcessStartInfo processStartInfo = new ProcessStartInfo("docker")
@@ -75,6 +75,8 @@ class Program
             processStartInfo.ArgumentList.Add("pf");
             processStartInfo.ArgumentList.Add($"/tmp/{fileName}");
     
+            Directory.CreateDirectory(folderDestFiles);
+
             // Execute command on host and write its output to the processing folder
             Process process = Process.Start(processStartInfo);
             using (FileStream output = File.Create(outputFile))
@@ -85,7 +87,7 @@ class Program
             process.WaitForExit();
 
             // Move the file to the destination folder
-            File.Move(outputFile, Path.GetDirectoryName(e.FullPath) + @"\" + fileNameWithoutText + ".json");
+            File.Move(outputFile, Path.Combine(Path.GetDirectoryName(e.FullPath), fileNameWithoutText + ".json"));
             
             // Delete txt file
             File.Delete(e.FullPath);
