@@ -13,6 +13,11 @@ class Program
     static void Main(string[] args)
     {
         // The watched folder must be given as the first argument.
+        if (args.Length == 0)
+        {
+            Console.WriteLine("Usage: FlightLogWatcher FOLDER");
+            return;
+        }
         folderToWatch = args[0];
 
         if (!Directory.Exists(folderToWatch))
@@ -55,7 +60,7 @@ class Program
             string fileName = Path.GetFileName(e.FullPath);
             // For example, "flight1.txt" gives "flight1", so the output is
             // Processing/flight1.json.
-            string fileNameWithoutText = fileName.Replace(".txt", "");
+            string fileNameWithoutText = Path.GetFileNameWithoutExtension(fileName);
             string outputFile = Path.Combine(folderDestFiles, fileNameWithoutText + ".json");
             
             // Prepare the parser container to be run on the host machine
@@ -78,13 +83,18 @@ class Program
             Directory.CreateDirectory(folderDestFiles);
 
             // Execute command on host and write its output to the processing folder
-            Process process = Process.Start(processStartInfo);
+            using Process process = Process.Start(processStartInfo);
             using (FileStream output = File.Create(outputFile))
             {
                 // Reading all output before waiting keeps the parser from blocking on a full pipe.
                 process.StandardOutput.BaseStream.CopyTo(output);
             }
             process.WaitForExit();
+            // A failed parse keeps the text file, and its output stays in the processing folder
+            if (process.ExitCode != 0)
+            {
+                throw new Exception($"docker exited with code {process.ExitCode}");
+            }
 
             // Move the file to the destination folder
             File.Move(outputFile, Path.Combine(Path.GetDirectoryName(e.FullPath), fileNameWithoutText + ".json"));

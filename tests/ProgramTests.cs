@@ -90,8 +90,12 @@ public class ProgramTests : IDisposable
     public void FailedConversionKeepsTheLog()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
-        // No docker on the PATH
-        StartWatching(folder, folder);
+        // A docker whose parse fails partway
+        string bin = Directory.CreateTempSubdirectory().FullName;
+        string docker = Path.Combine(bin, "docker");
+        File.WriteAllText(docker, "#!/bin/sh\necho '{\"file\": '\nexit 1\n");
+        File.SetUnixFileMode(docker, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        StartWatching(folder, bin);
         File.WriteAllText(Path.Combine(folder, "flight.txt"), "10:00 takeoff");
 
         Assert.StartsWith("Error:", NextLine());
