@@ -51,7 +51,7 @@ class Program
     
     private static void OnFileCreated(object sender, FileSystemEventArgs e)
     { 
-        var folderDestFiles = Path.Combine(folderToWatch, "Processing");
+        var processingFolder = Path.Combine(folderToWatch, "Processing");
 
         // sleep for 15 seconds for file to be closed
         System.Threading.Thread.Sleep(15000);
@@ -61,7 +61,7 @@ class Program
             // For example, "flight1.txt" gives "flight1", so the output is
             // Processing/flight1.json.
             string fileNameWithoutText = Path.GetFileNameWithoutExtension(fileName);
-            string outputFile = Path.Combine(folderDestFiles, fileNameWithoutText + ".json");
+            string outputFile = Path.Combine(processingFolder, fileNameWithoutText + ".json");
             
             // Prepare the parser container to be run on the host machine
             ProcessStartInfo processStartInfo = new ProcessStartInfo("docker")
@@ -80,7 +80,7 @@ class Program
             processStartInfo.ArgumentList.Add("pf");
             processStartInfo.ArgumentList.Add($"/tmp/{fileName}");
     
-            Directory.CreateDirectory(folderDestFiles);
+            Directory.CreateDirectory(processingFolder);
 
             // Execute command on host and write its output to the processing folder
             using Process process = Process.Start(processStartInfo);
